@@ -98,6 +98,28 @@ namespace NationalInstruments.Vision.Tools.DotNET
             }
         }
 
+        /// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+        /// <param term='custom'>Array of parameters that are host application specific.</param>
+        /// <seealso class='IDTExtensibility2' />
+        public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+        {
+            _applicationObject = (DTE2)application;
+            _addInInstance = (AddIn)addInInst;
+            cSharpRefEvents = (ReferencesEvents)_applicationObject.Events.GetObject("CSharpReferencesEvents");
+            vbRefEvents = (ReferencesEvents)_applicationObject.Events.GetObject("VBReferencesEvents");
+            cSharpRefEvents.ReferenceAdded += OnReferenceAdded;
+            vbRefEvents.ReferenceAdded += OnReferenceAdded;
+        }
+
+        /// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
+        /// <param term='custom'>Array of parameters that are host application specific.</param>
+        /// <seealso class='IDTExtensibility2' />
+        public void OnDisconnection(ext_DisconnectMode disconnectMode, ref Array custom)
+        {
+            cSharpRefEvents.ReferenceAdded -= OnReferenceAdded;
+            vbRefEvents.ReferenceAdded -= OnReferenceAdded;
+        }
+
         /// <summary>Implements the OnAddInsUpdate method of the IDTExtensibility2 interface. Receives notification when the collection of Add-ins has changed.</summary>
         /// <param term='custom'>Array of parameters that are host application specific.</param>
         /// <seealso class='IDTExtensibility2' />		
