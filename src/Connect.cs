@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using Extensibility;
 using EnvDTE;
@@ -25,7 +26,7 @@ namespace NationalInstruments.Vision.Tools.DotNET
             bool foundReference = false;
             // Keeps the first matching reference and removes every later one with the same name,
             // so exactly one survives; no match leaves the collection unchanged.
-            foreach (Reference reference in references)
+            foreach (Reference reference in references.Cast<Reference>().ToList())
                 if (reference.Name == referenceName)
                     if (foundReference)
                         reference.Remove();

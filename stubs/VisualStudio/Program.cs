@@ -67,9 +67,9 @@ namespace VisualStudio
                 method == "get_Saved" ? saved : (object)Automation.Create<VSProject2>((objectMethod, unused) => references));
             references = Automation.Create<References>((method, args) =>
             {
-                // A copy, as the add-in removes references while it enumerates.
+                // Live, as Visual Studio's own collection is.
                 if (method == "GetEnumerator")
-                    return list.ToArray().GetEnumerator();
+                    return list.GetEnumerator();
                 string path = (string)args[0];
                 Reference reference = null;
                 reference = Automation.Create<Reference>((referenceMethod, unused) =>
